@@ -1,11 +1,14 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using OfficeOpenXml;
+using OfficeOpenXml.Style;
 using Xunit;
 
 namespace RgbIssue.Tests
 {
+    // One class, so the test that changes the current folder never runs beside the others.
     public class ProgramTests
     {
         private static readonly Assembly Program = Assembly.Load("RgbIssue");
@@ -69,6 +72,34 @@ namespace RgbIssue.Tests
                 Assert.Equal(7, Convert.ToInt32(target.Cells["A10"].Value));
                 Assert.Null(target.Cells["A10"].Comment);
                 Assert.Equal("", target.Cells["A11"].Formula);
+            }
+        }
+
+        [Fact]
+        public void MainLeavesC5OfTheFirstSheetLeftAligned()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+            var previous = Directory.GetCurrentDirectory();
+            foreach (var name in new[] { "Template.xlsx", "appsettings.json" })
+            {
+                File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(folder.FullName, name));
+            }
+
+            try
+            {
+                Directory.SetCurrentDirectory(folder.FullName);
+                Program.EntryPoint.Invoke(null, new object[] { new string[0] });
+
+                using (var package = new ExcelPackage(new FileInfo("Output.xlsx")))
+                {
+                    Assert.Equal(ExcelHorizontalAlignment.Left,
+                        package.Workbook.Worksheets[1].Cells["C5"].Style.HorizontalAlignment);
+                }
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(previous);
+                folder.Delete(true);
             }
         }
     }
