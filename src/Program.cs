@@ -37,10 +37,6 @@ namespace RgbIssue
                     var tempTargetRange = tempDestination.Worksheet.Cells[i + tempDestination.Start.Row,
                         j + tempDestination.Start.Column];
 
-                    // Assigning the StyleID shares the source cell's whole style; this happens
-                    // even when copyFormatting is false.
-                    tempTargetRange.StyleID = cell.StyleID;
-
                     // A formula takes the place of the value; the value is only copied when there
                     // is no formula or formulas are not wanted.
                     if (copyFormulas && cell.Formula != "")
@@ -58,11 +54,18 @@ namespace RgbIssue
 
                     if (copyComments && cell.Comment != null)
                     {
+                        if (tempTargetRange.Comment != null)
+                        {
+                            tempTargetRange.Worksheet.Comments.Remove(tempTargetRange.Comment);
+                        }
+
                         tempTargetRange.AddComment(cell.Comment.Text, cell.Comment.Author);
                     }
 
                     if (copyFormatting)
                     {
+                        // Assigning the StyleID shares the source cell's whole style.
+                        tempTargetRange.StyleID = cell.StyleID;
                         tempTargetRange.Style.Numberformat.Format = cell.Style.Numberformat.Format;
                     }
                 }
@@ -88,7 +91,7 @@ namespace RgbIssue
 
             if (copyMergedCells)
             {
-                var mergedCells = tempSource.Worksheet.MergedCells.ToArray();
+                var mergedCells = tempSource.Worksheet.MergedCells.Where(address => address != null).ToArray();
 
                 foreach (var mergedCell in mergedCells)
                 {
@@ -110,8 +113,8 @@ namespace RgbIssue
                         var mergeRange = tempDestination.Worksheet.Cells[destinationRow, destinationColumn,
                             destinationRow + address.Rows - 1, destinationColumn + address.Columns - 1];
 
-                        // Merged areas already lying wholly inside the target are removed before
-                        // the new merge is set.
+                        // Merged areas already overlapping the target are removed before the new
+                        // merge is set.
                         ClearMergeCellsInRange(mergeRange);
                         mergeRange.Merge = true;
                     }
@@ -126,8 +129,7 @@ namespace RgbIssue
         }
 
         /// <summary>
-        /// Unmerges every merged area that lies entirely within the given range; an area that only
-        /// overlaps it is left merged.
+        /// Unmerges every merged area that overlaps the given range, so that the range can be merged.
         /// </summary>
         private static void ClearMergeCellsInRange(ExcelRange mergedRange)
         {
@@ -141,10 +143,10 @@ namespace RgbIssue
                 {
                     var originalMergedRange = mergedRange.Worksheet.Cells[mergedCell];
 
-                    if (originalMergedRange.Start.Row >= mergedRange.Start.Row
-                        && originalMergedRange.End.Row <= mergedRange.End.Row
-                        && originalMergedRange.Start.Column >= mergedRange.Start.Column
-                        && originalMergedRange.End.Column <= mergedRange.End.Column)
+                    if (originalMergedRange.Start.Row <= mergedRange.End.Row
+                        && originalMergedRange.End.Row >= mergedRange.Start.Row
+                        && originalMergedRange.Start.Column <= mergedRange.End.Column
+                        && originalMergedRange.End.Column >= mergedRange.Start.Column)
                     {
                         mergedRange.Worksheet.Cells[mergedCell].Merge = false;
                     }

@@ -14,12 +14,12 @@ namespace RgbIssue.Tests
         private static readonly Assembly Program = Assembly.Load("RgbIssue");
 
         private static ExcelRange CopyPaste(ExcelRange source, ExcelRange destination, bool copyComments,
-            bool copyFormulas)
+            bool copyFormatting, bool copyFormulas)
         {
             var method = Program.GetType("RgbIssue.Program")
                 .GetMethod("CopyPaste", BindingFlags.NonPublic | BindingFlags.Static);
             return (ExcelRange)method.Invoke(null,
-                new object[] { source, destination, copyComments, true, copyFormulas, true, true, true, true });
+                new object[] { source, destination, copyComments, copyFormatting, copyFormulas, true, true, true, true });
         }
 
         [Fact]
@@ -39,8 +39,12 @@ namespace RgbIssue.Tests
                 source.Row(3).Height = 30;
                 source.Cells["C3:D3"].Merge = true;
                 source.Cells["D4:E5"].Merge = true;
+                source.Cells["B5:C5"].Merge = true;
+                source.Cells["B5:C5"].Merge = false;
+                target.Cells["G10"].AddComment("old", "Bob");
+                target.Cells["H11:I11"].Merge = true;
 
-                var pasted = CopyPaste(source.Cells["B2:D4"], target.Cells["F10"], true, true);
+                var pasted = CopyPaste(source.Cells["B2:D4"], target.Cells["F10"], true, true, true);
 
                 Assert.Equal("F10:H12", pasted.Address);
                 Assert.Equal(5, Convert.ToInt32(target.Cells["F10"].Value));
@@ -56,7 +60,7 @@ namespace RgbIssue.Tests
         }
 
         [Fact]
-        public void CopyPasteClampsToTheUsedAreaAndSkipsFormulasAndCommentsWhenNotWanted()
+        public void CopyPasteClampsToTheUsedAreaAndSkipsFormulasCommentsAndFormatsWhenNotWanted()
         {
             using (var package = new ExcelPackage())
             {
@@ -64,13 +68,15 @@ namespace RgbIssue.Tests
                 var target = package.Workbook.Worksheets.Add("Target");
                 source.Cells["B1"].Value = 7;
                 source.Cells["B1"].AddComment("note", "Ann");
+                source.Cells["B1"].Style.Numberformat.Format = "0.00";
                 source.Cells["B2"].Formula = "B1*2";
 
-                var pasted = CopyPaste(source.Cells["B1:D3"], target.Cells["A10"], false, false);
+                var pasted = CopyPaste(source.Cells["B1:D3"], target.Cells["A10"], false, false, false);
 
                 Assert.Equal("A10:B11", pasted.Address);
                 Assert.Equal(7, Convert.ToInt32(target.Cells["A10"].Value));
                 Assert.Null(target.Cells["A10"].Comment);
+                Assert.Equal("General", target.Cells["A10"].Style.Numberformat.Format);
                 Assert.Equal("", target.Cells["A11"].Formula);
             }
         }
