@@ -11,7 +11,7 @@ namespace RgbIssue
             ExcelRange tempSource, ExcelRange tempDestination, bool copyComments,
             bool copyFormatting,
             bool copyFormulas, bool copyValues,
-            bool copyColumnWith, bool copyRowHeight,
+            bool copyColumnWidth, bool copyRowHeight,
             bool copyMergedCells)
         {
             int sourceColumnLength = tempSource.End.Column - tempSource.Start.Column + 1;
@@ -71,7 +71,7 @@ namespace RgbIssue
                 }
             }
 
-            if (copyColumnWith)
+            if (copyColumnWidth)
             {
                 for (int i = 0; i < sourceColumnLength2; i++)
                 {
