@@ -19,17 +19,17 @@ namespace RgbIssue
 
             // Clamps the copied width to the sheet's used columns; Dimension is null on an empty
             // sheet, so the source sheet needs at least one used cell.
-            int sourceColumnLength2 = sourceColumnLength > tempSource.Worksheet.Dimension.End.Column
+            int copiedColumnLength = sourceColumnLength > tempSource.Worksheet.Dimension.End.Column
                 ? tempSource.Worksheet.Dimension.End.Column
                 : sourceColumnLength;
 
-            int sourceRowLength2 = sourceRowLength > tempSource.Worksheet.Dimension.End.Row
+            int copiedRowLength = sourceRowLength > tempSource.Worksheet.Dimension.End.Row
                 ? tempSource.Worksheet.Dimension.End.Row
                 : sourceRowLength;
 
-            for (int i = 0; i < sourceRowLength2; i++)
+            for (int i = 0; i < copiedRowLength; i++)
             {
-                for (int j = 0; j < sourceColumnLength2; j++)
+                for (int j = 0; j < copiedColumnLength; j++)
                 {
                     var cell = tempSource.Worksheet.Cells[i + tempSource.Start.Row,
                         j + tempSource.Start.Column];
@@ -73,7 +73,7 @@ namespace RgbIssue
 
             if (copyColumnWidth)
             {
-                for (int i = 0; i < sourceColumnLength2; i++)
+                for (int i = 0; i < copiedColumnLength; i++)
                 {
                     tempDestination.Worksheet.Column(i + tempDestination.Start.Column).Width =
                         tempSource.Worksheet.Column(i + tempSource.Start.Column).Width;
@@ -82,7 +82,7 @@ namespace RgbIssue
 
             if (copyRowHeight)
             {
-                for (int i = 0; i < sourceRowLength2; i++)
+                for (int i = 0; i < copiedRowLength; i++)
                 {
                     tempDestination.Worksheet.Row(i + tempDestination.Start.Row).Height =
                         tempSource.Worksheet.Row(i + tempSource.Start.Row).Height;
@@ -124,8 +124,8 @@ namespace RgbIssue
             // The returned range covers the pasted block, using the clamped size, and starts at
             // the destination's top-left cell.
             return tempDestination.Worksheet.Cells[tempDestination.Start.Row, tempDestination.Start.Column,
-                tempDestination.Start.Row + sourceRowLength2 - 1,
-                tempDestination.Start.Column + sourceColumnLength2 - 1];
+                tempDestination.Start.Row + copiedRowLength - 1,
+                tempDestination.Start.Column + copiedColumnLength - 1];
         }
 
         /// <summary>
