@@ -8,34 +8,34 @@ namespace RgbIssue
     internal class Program
     {
         private static ExcelRange CopyPaste(
-            ExcelRange tempSource, ExcelRange tempDestination, bool copyComments,
+            ExcelRange source, ExcelRange destination, bool copyComments,
             bool copyFormatting,
             bool copyFormulas, bool copyValues,
             bool copyColumnWidth, bool copyRowHeight,
             bool copyMergedCells)
         {
-            int sourceColumnLength = tempSource.End.Column - tempSource.Start.Column + 1;
-            int sourceRowLength = tempSource.End.Row - tempSource.Start.Row + 1;
+            int sourceColumnLength = source.End.Column - source.Start.Column + 1;
+            int sourceRowLength = source.End.Row - source.Start.Row + 1;
 
             // Clamps the copied width to the sheet's used columns; Dimension is null on an empty
             // sheet, so the source sheet needs at least one used cell.
-            int copiedColumnLength = sourceColumnLength > tempSource.Worksheet.Dimension.End.Column
-                ? tempSource.Worksheet.Dimension.End.Column
+            int copiedColumnLength = sourceColumnLength > source.Worksheet.Dimension.End.Column
+                ? source.Worksheet.Dimension.End.Column
                 : sourceColumnLength;
 
-            int copiedRowLength = sourceRowLength > tempSource.Worksheet.Dimension.End.Row
-                ? tempSource.Worksheet.Dimension.End.Row
+            int copiedRowLength = sourceRowLength > source.Worksheet.Dimension.End.Row
+                ? source.Worksheet.Dimension.End.Row
                 : sourceRowLength;
 
             for (int i = 0; i < copiedRowLength; i++)
             {
                 for (int j = 0; j < copiedColumnLength; j++)
                 {
-                    var cell = tempSource.Worksheet.Cells[i + tempSource.Start.Row,
-                        j + tempSource.Start.Column];
+                    var cell = source.Worksheet.Cells[i + source.Start.Row,
+                        j + source.Start.Column];
 
-                    var tempTargetRange = tempDestination.Worksheet.Cells[i + tempDestination.Start.Row,
-                        j + tempDestination.Start.Column];
+                    var targetCell = destination.Worksheet.Cells[i + destination.Start.Row,
+                        j + destination.Start.Column];
 
                     // A formula takes the place of the value; the value is only copied when there
                     // is no formula or formulas are not wanted.
@@ -44,29 +44,29 @@ namespace RgbIssue
                         // The formula is stored in R1C1 form relative to the source cell, so
                         // relative references shift with the paste; e.g. "=A1" in B2 becomes
                         // R[-1]C[-1] and points one row up and one column left of the target.
-                        tempTargetRange.FormulaR1C1 = ExcelCellBase.TranslateToR1C1(cell.Formula, cell.Start.Row,
+                        targetCell.FormulaR1C1 = ExcelCellBase.TranslateToR1C1(cell.Formula, cell.Start.Row,
                             cell.Start.Column);
                     }
                     else if (copyValues)
                     {
-                        tempTargetRange.Value = cell.Value;
+                        targetCell.Value = cell.Value;
                     }
 
                     if (copyComments && cell.Comment != null)
                     {
-                        if (tempTargetRange.Comment != null)
+                        if (targetCell.Comment != null)
                         {
-                            tempTargetRange.Worksheet.Comments.Remove(tempTargetRange.Comment);
+                            targetCell.Worksheet.Comments.Remove(targetCell.Comment);
                         }
 
-                        tempTargetRange.AddComment(cell.Comment.Text, cell.Comment.Author);
+                        targetCell.AddComment(cell.Comment.Text, cell.Comment.Author);
                     }
 
                     if (copyFormatting)
                     {
                         // Assigning the StyleID shares the source cell's whole style.
-                        tempTargetRange.StyleID = cell.StyleID;
-                        tempTargetRange.Style.Numberformat.Format = cell.Style.Numberformat.Format;
+                        targetCell.StyleID = cell.StyleID;
+                        targetCell.Style.Numberformat.Format = cell.Style.Numberformat.Format;
                     }
                 }
             }
@@ -75,8 +75,8 @@ namespace RgbIssue
             {
                 for (int i = 0; i < copiedColumnLength; i++)
                 {
-                    tempDestination.Worksheet.Column(i + tempDestination.Start.Column).Width =
-                        tempSource.Worksheet.Column(i + tempSource.Start.Column).Width;
+                    destination.Worksheet.Column(i + destination.Start.Column).Width =
+                        source.Worksheet.Column(i + source.Start.Column).Width;
                 }
             }
 
@@ -84,14 +84,14 @@ namespace RgbIssue
             {
                 for (int i = 0; i < copiedRowLength; i++)
                 {
-                    tempDestination.Worksheet.Row(i + tempDestination.Start.Row).Height =
-                        tempSource.Worksheet.Row(i + tempSource.Start.Row).Height;
+                    destination.Worksheet.Row(i + destination.Start.Row).Height =
+                        source.Worksheet.Row(i + source.Start.Row).Height;
                 }
             }
 
             if (copyMergedCells)
             {
-                var mergedCells = tempSource.Worksheet.MergedCells.Where(address => address != null).ToArray();
+                var mergedCells = source.Worksheet.MergedCells.Where(address => address != null).ToArray();
 
                 foreach (var mergedCell in mergedCells)
                 {
@@ -99,18 +99,18 @@ namespace RgbIssue
 
                     // Only merged areas lying wholly inside the source block are copied; an area
                     // crossing its edge is skipped.
-                    if (address.Start.Row >= tempSource.Start.Row
-                        && address.End.Row <= tempSource.End.Row
-                        && address.Start.Column >= tempSource.Start.Column
-                        && address.End.Column <= tempSource.End.Column)
+                    if (address.Start.Row >= source.Start.Row
+                        && address.End.Row <= source.End.Row
+                        && address.Start.Column >= source.Start.Column
+                        && address.End.Column <= source.End.Column)
                     {
                         // Add original template row/column to start destination row/column amounts to paste row/column amounts
-                        var destinationRow = tempDestination.Start.Row + address.Start.Row - tempSource.Start.Row;
+                        var destinationRow = destination.Start.Row + address.Start.Row - source.Start.Row;
 
                         var destinationColumn =
-                            tempDestination.Start.Column + address.Start.Column - tempSource.Start.Column;
+                            destination.Start.Column + address.Start.Column - source.Start.Column;
 
-                        var mergeRange = tempDestination.Worksheet.Cells[destinationRow, destinationColumn,
+                        var mergeRange = destination.Worksheet.Cells[destinationRow, destinationColumn,
                             destinationRow + address.Rows - 1, destinationColumn + address.Columns - 1];
 
                         // Merged areas already overlapping the target are removed before the new
@@ -123,9 +123,9 @@ namespace RgbIssue
 
             // The returned range covers the pasted block, using the clamped size, and starts at
             // the destination's top-left cell.
-            return tempDestination.Worksheet.Cells[tempDestination.Start.Row, tempDestination.Start.Column,
-                tempDestination.Start.Row + copiedRowLength - 1,
-                tempDestination.Start.Column + copiedColumnLength - 1];
+            return destination.Worksheet.Cells[destination.Start.Row, destination.Start.Column,
+                destination.Start.Row + copiedRowLength - 1,
+                destination.Start.Column + copiedColumnLength - 1];
         }
 
         /// <summary>
