@@ -171,7 +171,7 @@ namespace RgbIssue
                 range.Style.HorizontalAlignment = ExcelHorizontalAlignment.Right;
                 var style = range.Style;
                 style.HorizontalAlignment = ExcelHorizontalAlignment.Left;
-                var mmp = style.HorizontalAlignment;
+                var horizontalAlignment = style.HorizontalAlignment;
 
                 package.Save();
             }
