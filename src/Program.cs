@@ -131,24 +131,24 @@ namespace RgbIssue
         /// <summary>
         /// Unmerges every merged area that overlaps the given range, so that the range can be merged.
         /// </summary>
-        private static void ClearMergeCellsInRange(ExcelRange mergedRange)
+        private static void ClearMergeCellsInRange(ExcelRange mergeRange)
         {
             // The addresses are copied to an array first, so unmerging does not change the
             // collection during the loop.
-            var mergedCells = mergedRange.Worksheet.MergedCells.ToArray();
+            var mergedCells = mergeRange.Worksheet.MergedCells.ToArray();
 
             foreach (var mergedCell in mergedCells)
             {
                 if (mergedCell != null)
                 {
-                    var originalMergedRange = mergedRange.Worksheet.Cells[mergedCell];
+                    var originalMergedRange = mergeRange.Worksheet.Cells[mergedCell];
 
-                    if (originalMergedRange.Start.Row <= mergedRange.End.Row
-                        && originalMergedRange.End.Row >= mergedRange.Start.Row
-                        && originalMergedRange.Start.Column <= mergedRange.End.Column
-                        && originalMergedRange.End.Column >= mergedRange.Start.Column)
+                    if (originalMergedRange.Start.Row <= mergeRange.End.Row
+                        && originalMergedRange.End.Row >= mergeRange.Start.Row
+                        && originalMergedRange.Start.Column <= mergeRange.End.Column
+                        && originalMergedRange.End.Column >= mergeRange.Start.Column)
                     {
-                        mergedRange.Worksheet.Cells[mergedCell].Merge = false;
+                        mergeRange.Worksheet.Cells[mergedCell].Merge = false;
                     }
                 }
             }
